@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using Poltergeist;
+using Patches = Poltergeist.Patches; // HarmonyLib has a Patches class too
 using TMPro;
 
 namespace PoltergeistPossession
