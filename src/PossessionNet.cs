@@ -206,28 +206,31 @@ namespace PoltergeistPossession
             if (DropPlayer(PlayerIndexOf(sender))) SendPossessionsToAll();
         }
 
-        // Possessions whose monster is gone or whose player left or lives again end here.
+        // Possessions whose monster is gone or whose player left or lives again end here. A monster's end
+        // reaches every client with the monster, whose controller ends the possession itself; a player's own
+        // reasons only the host sees, so it tells that player's client.
         private static void DropStale()
         {
-            List<ulong> ended = null;
+            List<KeyValuePair<ulong, ulong?>> ended = null;
             foreach (KeyValuePair<ulong, int> kv in possessions)
             {
                 PlayerControllerB p = GetPlayer(kv.Value);
-                if (FindEnemy(kv.Key) is EnemyAI e && !e.isEnemyDead && p != null && p.isPlayerDead && Connected(p.actualClientId))
-                    continue;
-                (ended ?? (ended = new List<ulong>())).Add(kv.Key);
+                bool monsterGone = !(FindEnemy(kv.Key) is EnemyAI e) || e.isEnemyDead;
+                bool left = p == null || !Connected(p.actualClientId);
+                if (!monsterGone && !left && p.isPlayerDead) continue;
+                ulong? tell = monsterGone || left ? (ulong?)null : p.actualClientId;
+                (ended ?? (ended = new List<KeyValuePair<ulong, ulong?>>())).Add(new KeyValuePair<ulong, ulong?>(kv.Key, tell));
             }
             if (ended == null) return;
 
-            foreach (ulong enemyId in ended)
+            foreach (KeyValuePair<ulong, ulong?> end in ended)
             {
-                PlayerControllerB p = GetPlayer(possessions[enemyId]);
-                possessions.Remove(enemyId);
-                if (p == null || !Connected(p.actualClientId)) continue;
+                possessions.Remove(end.Key);
+                if (!end.Value.HasValue) continue;
                 using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
                 {
-                    w.WriteValueSafe(enemyId);
-                    Send(MsgEnded, p.actualClientId, w);
+                    w.WriteValueSafe(end.Key);
+                    Send(MsgEnded, end.Value.Value, w);
                 }
             }
             SendPossessionsToAll();
