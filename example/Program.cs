@@ -16,7 +16,13 @@ var local = StandInHost.LayRound(localDead: true, power: 40f);
 NetworkManager.Singleton.ConnectClient(1);
 StandInHost.AddPlayer(1, new Vector3(4f, 0f, 0f), dead: false);
 // Owned by the living player's client, as monsters near a player often are.
-EnemyAI enemy = StandInHost.SpawnEnemy(monster, new Vector3(0f, 0f, 2f), ownerClientId: 1);
+EnemyAI enemy;
+try { enemy = StandInHost.SpawnEnemy(monster, new Vector3(0f, 0f, 2f), ownerClientId: 1); }
+catch (ArgumentException e)
+{
+    Console.WriteLine(e.Message);
+    return 1;
+}
 Chainloader.LoadPlugins(typeof(PoltergeistPossession.Plugin).Assembly);
 
 void Run(float seconds)
@@ -57,3 +63,4 @@ Show("Click the left button");
 PoltergeistCustomInputs.InteractButton.Press();
 Run(Step);
 Show("Press interact again");
+return 0;

@@ -206,9 +206,9 @@ namespace PoltergeistPossession
             if (DropPlayer(PlayerIndexOf(sender))) SendPossessionsToAll();
         }
 
-        // Possessions whose monster is gone or whose player left or lives again end here. A monster's end
-        // reaches every client with the monster, whose controller ends the possession itself; a player's own
-        // reasons only the host sees, so it tells that player's client.
+        // Possessions whose monster is gone or whose player left or lives again end here, and the player's
+        // client is told. The host's own controller sees its monster's end in this same frame and says so;
+        // telling it first would end the possession without a word.
         private static void DropStale()
         {
             List<KeyValuePair<ulong, ulong?>> ended = null;
@@ -218,7 +218,8 @@ namespace PoltergeistPossession
                 bool monsterGone = !(FindEnemy(kv.Key) is EnemyAI e) || e.isEnemyDead;
                 bool left = p == null || !Connected(p.actualClientId);
                 if (!monsterGone && !left && p.isPlayerDead) continue;
-                ulong? tell = monsterGone || left ? (ulong?)null : p.actualClientId;
+                ulong? tell = left || (monsterGone && p.actualClientId == NetworkManager.Singleton.LocalClientId)
+                    ? (ulong?)null : p.actualClientId;
                 (ended ?? (ended = new List<KeyValuePair<ulong, ulong?>>())).Add(new KeyValuePair<ulong, ulong?>(kv.Key, tell));
             }
             if (ended == null) return;

@@ -260,6 +260,12 @@ namespace PoltergeistPossession.Tests
 
             ghost.isPlayerDead = true;
             World.Request(2, e);
+            e.Despawn();
+            World.Run(World.Step);
+            Assert.Single(World.Sent(2, "ended"));
+
+            e = Spawn("FlowermanAI");
+            World.Request(2, e);
             NetworkManager.Singleton.DisconnectClient(2);
             World.Run(World.Step);
             Assert.False(PossessionNet.TryGetPossessor(e, out _));
