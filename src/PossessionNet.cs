@@ -26,8 +26,6 @@ namespace PoltergeistPossession
 
         internal static IEnumerable<KeyValuePair<ulong, int>> Possessions { get { return possessions; } }
 
-        private static bool IsHost { get { return NetworkManager.Singleton.IsServer; } }
-
         public static void Tick()
         {
             NetworkManager net = NetworkManager.Singleton;
@@ -37,7 +35,7 @@ namespace PoltergeistPossession
                 if (session != null) EndSession();
                 if (current != null) StartSession(net, current);
             }
-            if (session != null && IsHost) DropStale();
+            if (session != null && net.IsServer) DropStale();
         }
 
         private static void StartSession(NetworkManager net, CustomMessagingManager msgs)
@@ -50,11 +48,15 @@ namespace PoltergeistPossession
                 msgs.RegisterNamedMessageHandler(MsgRelease, OnRelease);
                 net.OnClientConnectedCallback += OnClientJoined;
             }
+            else
+            {
+                // The host keeps its own settings and possessions.
+                msgs.RegisterNamedMessageHandler(MsgSettings, OnSettings);
+                msgs.RegisterNamedMessageHandler(MsgPossessions, OnPossessions);
+            }
             msgs.RegisterNamedMessageHandler(MsgConfirm, OnConfirm);
             msgs.RegisterNamedMessageHandler(MsgDeny, OnDeny);
             msgs.RegisterNamedMessageHandler(MsgEnded, OnEnded);
-            msgs.RegisterNamedMessageHandler(MsgSettings, OnSettings);
-            msgs.RegisterNamedMessageHandler(MsgPossessions, OnPossessions);
             Plugin.Debug("Possession net ready" + (net.IsServer ? " as host" : ""));
         }
 
@@ -81,7 +83,6 @@ namespace PoltergeistPossession
 
         public static void ClientRelease()
         {
-            if (!Ready) return;
             using (FastBufferWriter w = new FastBufferWriter(0, Allocator.Temp))
                 Send(MsgRelease, NetworkManager.ServerClientId, w);
         }
@@ -128,8 +129,6 @@ namespace PoltergeistPossession
 
         private static void OnSettings(ulong sender, FastBufferReader reader)
         {
-            // The host keeps its own settings.
-            if (IsHost) return;
             reader.ReadValueSafe(out int length);
             byte[] data = new byte[length];
             reader.ReadBytesSafe(ref data, length);
@@ -139,7 +138,6 @@ namespace PoltergeistPossession
 
         private static void OnPossessions(ulong sender, FastBufferReader reader)
         {
-            if (IsHost) return;
             possessions.Clear();
             reader.ReadValueSafe(out int count);
             for (int i = 0; i < count; i++)
