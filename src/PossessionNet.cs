@@ -74,11 +74,7 @@ namespace PoltergeistPossession
         // --- client side ---
         public static void ClientRequest(EnemyAI enemy)
         {
-            using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
-            {
-                w.WriteValueSafe(enemy.NetworkObjectId);
-                Send(MsgRequest, NetworkManager.ServerClientId, w);
-            }
+            SendEnemyId(MsgRequest, NetworkManager.ServerClientId, enemy.NetworkObjectId);
         }
 
         public static void ClientRelease()
@@ -180,11 +176,7 @@ namespace PoltergeistPossession
 
             DropPlayer(player);
             possessions[enemyId] = player;
-            using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
-            {
-                w.WriteValueSafe(enemyId);
-                Send(MsgConfirm, sender, w);
-            }
+            SendEnemyId(MsgConfirm, sender, enemyId);
             SendPossessionsToAll();
         }
 
@@ -225,12 +217,7 @@ namespace PoltergeistPossession
             foreach (KeyValuePair<ulong, ulong?> end in ended)
             {
                 possessions.Remove(end.Key);
-                if (!end.Value.HasValue) continue;
-                using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
-                {
-                    w.WriteValueSafe(end.Key);
-                    Send(MsgEnded, end.Value.Value, w);
-                }
+                if (end.Value.HasValue) SendEnemyId(MsgEnded, end.Value.Value, end.Key);
             }
             SendPossessionsToAll();
         }
@@ -277,6 +264,15 @@ namespace PoltergeistPossession
                     w.WriteValueSafe(kv.Value);
                 }
                 Send(MsgPossessions, clientId, w);
+            }
+        }
+
+        private static void SendEnemyId(string name, ulong clientId, ulong enemyId)
+        {
+            using (FastBufferWriter w = new FastBufferWriter(8, Allocator.Temp))
+            {
+                w.WriteValueSafe(enemyId);
+                Send(name, clientId, w);
             }
         }
 
