@@ -27,10 +27,10 @@ namespace PoltergeistPossession
 
             // The controller's object survives scene loads. The hide flags also keep it out of the
             // hierarchy and out of saved scenes.
-            GameObject host = new GameObject("PoltergeistPossessionController");
-            DontDestroyOnLoad(host);
-            host.hideFlags = HideFlags.HideAndDontSave;
-            host.AddComponent<PossessionController>();
+            GameObject controllerObject = new GameObject("PoltergeistPossessionController");
+            DontDestroyOnLoad(controllerObject);
+            controllerObject.hideFlags = HideFlags.HideAndDontSave;
+            controllerObject.AddComponent<PossessionController>();
 
             Log.LogInfo(NAME + " " + VERSION + " loaded");
         }
