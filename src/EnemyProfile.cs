@@ -231,7 +231,7 @@ namespace PoltergeistPossession
                     // During state 3 the dog keeps moving forward at the agent's speed, capped at
                     // its run speed. For example, an agent speed of 20 gives 13, and a negative
                     // speed gives 0.
-                    velocity = d.transform.forward * Mathf.Clamp(d.agent.speed, 0f, 13f);
+                    velocity = d.transform.forward * Mathf.Clamp(d.agent.speed, 0f, RunSpeed(e));
                     return true;
                 }
                 velocity = Vector3.zero;
