@@ -302,8 +302,7 @@ namespace PoltergeistPossession
             // Ownership can drop and come back while possessed. Saving again then would record the
             // possessed values (updateRotation false, threshold at most 0.2) as the ones to
             // restore.
-            if (savedState) { /* ownership came back mid-possession: state is already saved */ }
-            else
+            if (!savedState)
             {
                 savedState = true;
                 var agent = enemy.agent;
