@@ -187,7 +187,7 @@ namespace PoltergeistPossession
             PlayerControllerB p = GetPlayer(player);
             if (p == null || !p.isPlayerDead) return "only the dead can possess";
             if (NetSettings.Active.IsBlacklisted(enemy)) return "not allowed by the host";
-            if (possessions.TryGetValue(enemy.NetworkObjectId, out int other) && other != player) return "already possessed";
+            if (TryGetPossessor(enemy, out int other) && other != player) return "already possessed";
             return EnemyProfile.For(enemy).CannotPossessReason(enemy);
         }
 
